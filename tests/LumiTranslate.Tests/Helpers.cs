@@ -1,0 +1,42 @@
+using System.IO.Compression;
+using System.Net;
+using System.Text;
+using System.Text.Json;
+using LumiTranslate.Core;
+
+namespace LumiTranslate.Tests;
+
+// An in-process web service for RemoteTranslator: it records each request and answers with the given function.
+sealed class Handler(Func<HttpRequestMessage, string, HttpResponseMessage> answer) : HttpMessageHandler
+{
+    public List<(HttpRequestMessage Request, string Body)> Requests { get; } = [];
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+    {
+        var body = request.Content is null ? "" : await request.Content.ReadAsStringAsync(token);
+        lock (Requests) Requests.Add((request, body));
+        return answer(request, body);
+    }
+    public static HttpResponseMessage Json(string json) => new(HttpStatusCode.OK) { Content = new StringContent(json, Encoding.UTF8, "application/json") };
+    // OpenAI shape, the user message upper-cased.
+    public static Handler Upper() => new((_, body) => Json(JsonSerializer.Serialize(new { choices = new[] { new { message = new { content = JsonDocument.Parse(body).RootElement.GetProperty("messages")[1].GetProperty("content").GetString()!.ToUpperInvariant() }, finish_reason = "stop" } } })));
+}
+
+sealed class TempDir : IDisposable
+{
+    public string Path { get; } = Directory.CreateTempSubdirectory("lumi-").FullName;
+    public string File(string name) => System.IO.Path.Combine(Path, name);
+    public void Dispose() => Directory.Delete(Path, true);
+
+    public string Zip(string name, params (string Entry, string Xml)[] entries)
+    {
+        using var zip = ZipFile.Open(File(name), ZipArchiveMode.Create);
+        foreach (var (entry, xml) in entries) { using var writer = new StreamWriter(zip.CreateEntry(entry).Open()); writer.Write(xml); }
+        return File(name);
+    }
+
+    public static TranslationResult Result(string text, string engine = "remote")
+    {
+        var plan = TranslationPlan.Create(text);
+        return new(Guid.NewGuid().ToString("N"), "doc.txt", DateTimeOffset.Now, "英语", "中文（简体）", engine, plan.Finish(plan.Chunks.Select(c => "译" + c.Text.Trim()).ToList()));
+    }
+}
