@@ -21,3 +21,30 @@ public sealed class AppSettings
     public int Concurrency { get; set; } = 2;
     public List<ProviderProfile> Providers { get; set; } = [];
 }
+
+// Runs the local Hy-MT2 model with llama.cpp's llama-server from the app's folder, on loopback; kept while the model stays the same.
+public sealed class LocalEngine(HttpClient client) : IDisposable
+{
+    private System.Diagnostics.Process? _server; private string? _model; private ProviderProfile? _provider;
+    public async Task<ProviderProfile> StartAsync(string model, CancellationToken token)
+    {
+        if (_server is { HasExited: false } && _model == model) return _provider!;
+        Dispose();
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0); listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
+        _server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "llama-server"), ["-m", model, "--host", "127.0.0.1", "--port", port.ToString()]) { UseShellExecute = false, CreateNoWindow = true })!;
+        _model = null; _provider = new("local", "本地 Hy-MT2", "HyMT", $"http://127.0.0.1:{port}/v1", Path.GetFileNameWithoutExtension(model));
+        while (true)
+        {
+            if (_server.HasExited) throw new InvalidOperationException("本地翻译引擎启动失败，请确认 llama-server 与模型文件完好。");
+            try { using var health = await client.GetAsync($"http://127.0.0.1:{port}/health", token); if (health.IsSuccessStatusCode) { _model = model; return _provider; } }
+            catch (HttpRequestException) { }
+            await Task.Delay(200, token);
+        }
+    }
+    public void Dispose()
+    {
+        if (_server is { HasExited: false }) _server.Kill(true);
+        _server?.Dispose(); _server = null;
+    }
+}
