@@ -10,6 +10,8 @@ using WinRT.Interop;
 
 namespace LumiTranslate.App.Views;
 
+public interface IDesktopView { void Refresh(); }
+
 public sealed class HistoryView : Page, IDesktopView
 {
     private readonly MainWindow _shell;

@@ -69,7 +69,7 @@ public sealed class SettingsView : Page, IDesktopView
             {
                 SaveProvider();
                 await shell.Message("已保存", "供应商密钥已由 Windows 当前用户加密保存。");
-            }), accent: true)));
+            }), primary: true)));
         var engine = Ui.Choice("默认翻译引擎", ["本地模型", "在线 API"],
             settings.Engine == "local"
                 ? "本地模型"
@@ -186,7 +186,7 @@ public sealed class SettingsView : Page, IDesktopView
         var provider = Draft();
         if (provider.Name.Length == 0)
             throw new InvalidDataException("请填写服务商名称。");
-        _ = RemoteTranslator.Endpoint(provider, allowLoopback: false);
+        _ = RemoteTranslator.Endpoint(provider);
         var controller = _shell.Controller;
         var index = controller.Settings.Providers
             .FindIndex(item => item.Id == provider.Id);

@@ -14,7 +14,7 @@ public sealed class HomeView : Page, IDesktopView
     {
         _shell = shell;
         var hero = Ui.Heading("欢迎使用 萤火翻译 LumiTranslate", 32);
-        var copy = Ui.Stack(hero, Ui.Text("让知识跨越语言的边界", 19, system: false), Ui.Text("翻译 PDF / Word / PPT / Excel / TXT 文档，随时切换在线 API 与本地模型。", 14));
+        var copy = Ui.Stack(hero, Ui.Text("让知识跨越语言的边界", 19, muted: false), Ui.Text("翻译 PDF / Word / PPT / Excel / TXT 文档，随时切换在线 API 与本地模型。", 14));
         var illustration = new Image { Source = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri("ms-appx:///Assets/Brand.png")), Width = 112, Height = 112 };
         var topCard = Ui.Columns(copy, illustration, 140);
 

@@ -21,11 +21,11 @@ public sealed class ResultView : Page
         page.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         page.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         page.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-        StackPanel head = Ui.Row(Ui.Button("导出", () => _ = _shell.Run(() => _shell.Export(result, _mode == "双语对照")), true), Ui.Button("复制译文", () => { DataPackage p = new(); p.SetText(result.Translated); Clipboard.SetContent(p); }), Ui.Button("另存为…", () => _ = _shell.Run(() => _shell.ExportAs(result, _mode == "双语对照"))));
+        StackPanel head = Ui.Row(Ui.Button("导出", () => _shell.Run(() => _shell.Export(result, _mode == "双语对照")), true), Ui.Button("复制译文", () => { DataPackage p = new(); p.SetText(result.Translated); Clipboard.SetContent(p); }), Ui.Button("另存为…", () => _shell.Run(() => _shell.ExportAs(result, _mode == "双语对照"))));
         StackPanel columns = Ui.Stack(Ui.Heading("翻译结果", 28), Ui.Heading(result.FileName, 18), Ui.Text($"{result.SourceLanguage} → {result.TargetLanguage} · {result.CreatedAt:yyyy/MM/dd HH:mm} · 译文 {result.Translated.Length:N0} 字", 12, true));
         StackPanel title = Ui.Stack(Ui.Button("← 返回历史记录", () => _shell.Navigate("history")), Ui.Columns(columns, head, 340));
         ComboBox mode = Ui.Choice("", new[] { "双语对照", "译文预览", "原文" }, "双语对照"); mode.SelectionChanged += (s, e) => { _mode = mode.SelectedItem.ToString(); Render(); };
-        StackPanel toolbar = Ui.Row(mode, Ui.Text("逐句对应 · 同步滚动", 14, true), Ui.Button("A−", () => { _font = Math.Max(12, _font - 2); Render(); }), Ui.Button("A+", () => { _font = Math.Min(26, _font + 2); Render(); }), Ui.Button("重新翻译", () => _ = _shell.Run(Retranslate)));
+        StackPanel toolbar = Ui.Row(mode, Ui.Text("逐句对应 · 同步滚动", 14, true), Ui.Button("A−", () => { _font = Math.Max(12, _font - 2); Render(); }), Ui.Button("A+", () => { _font = Math.Min(26, _font + 2); Render(); }), Ui.Button("重新翻译", () => _shell.Run(Retranslate)));
         Style style = new(typeof(ListViewItem)); style.Setters.Add(new Setter(Control.HorizontalContentAlignmentProperty, HorizontalAlignment.Stretch)); style.Setters.Add(new Setter(Control.PaddingProperty, new Thickness(0))); style.Setters.Add(new Setter(FrameworkElement.MarginProperty, new Thickness(0, 0, 0, 10))); _content.ItemContainerStyle = style;
         page.Children.Add(title); page.Children.Add(toolbar); Grid.SetRow(toolbar, 1); page.Children.Add(_content); Grid.SetRow(_content, 2); Content = page;
         Render();
