@@ -21,6 +21,9 @@ sealed class Handler(Func<HttpRequestMessage, string, HttpResponseMessage> answe
     public static Handler Upper() => new((_, body) => Json(JsonSerializer.Serialize(new { choices = new[] { new { message = new { content = JsonDocument.Parse(body).RootElement.GetProperty("messages")[1].GetProperty("content").GetString()!.ToUpperInvariant() }, finish_reason = "stop" } } })));
 }
 
+// Reports progress on the calling thread, unlike Progress<T>.
+sealed class Reports<T>(Action<T> report) : IProgress<T> { public void Report(T value) => report(value); }
+
 sealed class TempDir : IDisposable
 {
     public string Path { get; } = Directory.CreateTempSubdirectory("lumi-").FullName;

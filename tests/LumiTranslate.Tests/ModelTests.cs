@@ -27,7 +27,7 @@ public class ModelTests
         var catalog = await new DistributionClient(new HttpClient(server), _ => Task.FromResult("device")).GetModelsAsync(default);
         Assert.Equal(["q4_k_m"], catalog.Where(m => m.Recommended).Select(m => m.Id));
         var stages = new List<string>();
-        await store.DownloadAsync("q4_k_m", new Progress(p => stages.Add(p.Stage)), default);
+        await store.DownloadAsync("q4_k_m", new Reports<DownloadProgress>(p => stages.Add(p.Stage)), default);
         Assert.Equal("下载完成", stages[^1]);
         Assert.Equal(("q4_k_m", sha), Assert.Single(store.Installed()) is var m ? (m.Id, m.Sha256) : default);
         var path = await store.GetVerifiedPathAsync("q4_k_m", default);
@@ -58,6 +58,4 @@ public class ModelTests
         File.WriteAllBytes(Path.Combine(dir.File("models"), sha + ".gguf"), new byte[Files["q4_k_m"].Length]);
         await Assert.ThrowsAsync<InvalidDataException>(() => store.GetVerifiedPathAsync("q4_k_m", default));
     }
-
-    sealed class Progress(Action<DownloadProgress> report) : IProgress<DownloadProgress> { public void Report(DownloadProgress value) => report(value); }
 }

@@ -26,14 +26,12 @@ public class TranslationTests
     {
         var long1 = string.Concat(Enumerable.Repeat("word ", 300)).Trim() + ".";
         var progress = new List<TranslationProgress>();
-        var result = await DocumentTranslator.TranslateAsync(new("a.txt", long1, 0), new RemoteTranslator(new HttpClient(Handler.Upper()), Provider(), ""), Options with { Concurrency = 1 }, "remote", new SyncProgress(progress.Add), default);
+        var result = await DocumentTranslator.TranslateAsync(new("a.txt", long1, 0), new RemoteTranslator(new HttpClient(Handler.Upper()), Provider(), ""), Options with { Concurrency = 1 }, "remote", new Reports<TranslationProgress>(progress.Add), default);
         Assert.Equal(long1.ToUpperInvariant(), Assert.Single(Assert.Single(result.Blocks).Sentences).Translated);
         Assert.Equal([1, 2], progress.Select(p => p.Completed));
         var empty = new Handler((_, _) => Handler.Json("""{"choices":[{"message":{"content":" "},"finish_reason":"stop"}]}"""));
         await Assert.ThrowsAsync<InvalidDataException>(() => DocumentTranslator.TranslateAsync(new("a.txt", "One.", 0), new RemoteTranslator(new HttpClient(empty), Provider(), ""), Options, "remote", null, default));
     }
-
-    sealed class SyncProgress(Action<TranslationProgress> report) : IProgress<TranslationProgress> { public void Report(TranslationProgress value) => report(value); }
 
     [Theory]
     [InlineData("OpenAI", "https://api.example/v1/", "https://api.example/v1/chat/completions", "Authorization", """{"choices":[{"message":{"content":" 译文 "},"finish_reason":"stop"}]}""")]
