@@ -10,9 +10,9 @@ public class ModelTests
     static readonly Dictionary<string, byte[]> Files = new[] { "q4_k_m", "q6_k", "q8_0" }.ToDictionary(id => id, id => RandomNumberGenerator.GetBytes(1_100_000 + id.Length));
 
     static string Sha(string id) => Convert.ToHexStringLower(SHA256.HashData(Files[id]));
-    static (ModelStore Store, DistributionServer Server, string Sha) Store(TempDir dir)
+    static (ModelStore Store, DistributionServer Server, string Sha) Store(TempDir dir, Dictionary<string, byte[]>? files = null)
     {
-        var server = new DistributionServer(Files);
+        var server = new DistributionServer(files ?? Files);
         var http = new HttpClient(server);
         return (new ModelStore(dir.File("models"), http, new DistributionClient(http, _ => Task.FromResult("device"))), server, Sha("q4_k_m"));
     }
@@ -21,7 +21,8 @@ public class ModelTests
     public async Task DownloadsVerifiesAndDeletesAModel()
     {
         using var dir = new TempDir();
-        var (store, server, sha) = Store(dir);
+        var files = new Dictionary<string, byte[]>(Files);
+        var (store, server, sha) = Store(dir, files);
         Assert.Equal(HttpStatusCode.Unauthorized, (await Assert.ThrowsAsync<HttpRequestException>(() => store.DownloadAsync("q4_k_m", null, default))).StatusCode);
         server.Approve("device");
         var catalog = await new DistributionClient(new HttpClient(server), _ => Task.FromResult("device")).GetModelsAsync(default);
@@ -33,9 +34,14 @@ public class ModelTests
         var path = await store.GetVerifiedPathAsync("q4_k_m", default);
         Assert.Equal(Files["q4_k_m"], File.ReadAllBytes(path));
         await Assert.ThrowsAsync<InvalidOperationException>(() => store.GetVerifiedPathAsync("q8_0", default));
+        // The catalog publishes a new revision: the update takes the old file's place, and delete leaves no model file.
+        files["q4_k_m"] = RandomNumberGenerator.GetBytes(1_100_000);
+        await store.DownloadAsync("q4_k_m", null, default);
+        Assert.False(File.Exists(path));
+        Assert.Equal(files["q4_k_m"], File.ReadAllBytes(await store.GetVerifiedPathAsync("q4_k_m", default)));
         await store.DeleteAsync("q4_k_m", default);
         Assert.Empty(store.Installed());
-        Assert.False(File.Exists(path));
+        Assert.Empty(Directory.GetFiles(dir.File("models"), "*.gguf"));
     }
 
     [Fact]

@@ -179,8 +179,12 @@ public sealed class ModelStore(string directory, HttpClient client, Distribution
         finally { _download.Release(); }
     }
 
-    private void Commit(ModelDescriptor item) => JsonFiles.Save(Path.Combine(directory, "installed-" + item.Id + ".json"),
-        new InstalledModel(item.Id, item.Sha256, item.Revision, item.FileName, item.SizeBytes));
+    private void Commit(ModelDescriptor item)
+    {
+        if (Installed().FirstOrDefault(m => m.Id == item.Id) is { } old && old.Sha256 != item.Sha256) File.Delete(Path.Combine(directory, old.Sha256 + ".gguf"));
+        JsonFiles.Save(Path.Combine(directory, "installed-" + item.Id + ".json"),
+            new InstalledModel(item.Id, item.Sha256, item.Revision, item.FileName, item.SizeBytes));
+    }
 
     private static async Task<bool> VerifyAsync(string path, ModelDescriptor item, CancellationToken token)
     {

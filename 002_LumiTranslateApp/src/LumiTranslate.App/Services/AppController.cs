@@ -82,6 +82,7 @@ public sealed class AppController:IDisposable
  public async Task DownloadModelAsync(string id)
  {
   if(IsDownloading)return;
+  _local.Dispose();// an update deletes the old model file, which the running llama-server would hold open on Windows
   _download=CancellationTokenSource.CreateLinkedTokenSource(Lifetime.Token);IsDownloading=true;DownloadProgress=null;Changed?.Invoke();
   try{await Models.DownloadAsync(id,new Progress<DownloadProgress>(p=>{DownloadProgress=p;ModelMessage=$"{p.Stage} {p.Percent:F0}%";Changed?.Invoke();}),_download.Token);}
   catch(OperationCanceledException){ModelMessage="下载已暂停，再次下载可继续。";}
