@@ -24,7 +24,7 @@ public class ControllerTests
     static string Document(TempDir dir, string name, string text) { File.WriteAllText(dir.File(name), text); return dir.File(name); }
 
     [Fact]
-    public async Task TranslatesTheQueueWithTheLocalModel()
+    public void TranslatesTheQueueWithTheLocalModel() => UiThread.Run(async () =>
     {
         using var dir = new TempDir();
         using var controller = Controller(dir);
@@ -39,10 +39,10 @@ public class ControllerTests
         Assert.Equal("已完成", job.Status);
         Assert.Equal(["[中文（简体）] Hello.", "[中文（简体）] World."], controller.History.Read(Assert.Single(controller.Histories).Id).Blocks[0].Sentences.Select(s => s.Translated));
         Assert.Equal(("本地 Hy-MT2 / q4_k_m", 100.0, false), (job.Result!.Engine, controller.TranslationPercent, controller.IsTranslating));
-    }
+    });
 
     [Fact]
-    public async Task TranslatesWithAnOnlineProviderAndGoesOnPastAFailedJob()
+    public void TranslatesWithAnOnlineProviderAndGoesOnPastAFailedJob() => UiThread.Run(async () =>
     {
         using var dir = new TempDir();
         var port = FreePort();
@@ -60,7 +60,7 @@ public class ControllerTests
             Assert.Equal("翻译完成：成功 1 个，共 2 个。", controller.TranslationMessage);
         }
         finally { server.Kill(); }
-    }
+    });
 
     [Fact]
     public async Task CancellingStopsTheQueueAndTheJobCanRunAgain()

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net;
 using System.Text;
@@ -23,6 +24,27 @@ sealed class Handler(Func<HttpRequestMessage, string, HttpResponseMessage> answe
 
 // Reports progress on the calling thread, unlike Progress<T>.
 sealed class Reports<T>(Action<T> report) : IProgress<T> { public void Report(T value) => report(value); }
+
+// One thread that runs what is posted to it in order, as the app's UI thread runs the controller: a job's progress
+// callbacks then come before the status that the job ends with.
+sealed class UiThread : SynchronizationContext
+{
+    readonly BlockingCollection<(SendOrPostCallback Callback, object? State)> _queue = [];
+    public override void Post(SendOrPostCallback callback, object? state) => _queue.Add((callback, state));
+    public static void Run(Func<Task> body)
+    {
+        var context = new UiThread(); var previous = Current;
+        SetSynchronizationContext(context);
+        try
+        {
+            var task = body();
+            task.ContinueWith(_ => context._queue.CompleteAdding(), TaskScheduler.Default);
+            foreach (var (callback, state) in context._queue.GetConsumingEnumerable()) callback(state);
+            task.GetAwaiter().GetResult();
+        }
+        finally { SetSynchronizationContext(previous); }
+    }
+}
 
 sealed class TempDir : IDisposable
 {
