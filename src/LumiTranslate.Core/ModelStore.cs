@@ -190,8 +190,7 @@ public sealed class ModelStore(string directory, HttpClient client, Distribution
     {
         if (new FileInfo(path).Length != item.SizeBytes) return false;
         await using var stream = File.OpenRead(path);
-        string hex = Convert.ToHexStringLower(await SHA256.HashDataAsync(stream, token));
-        return hex == item.Sha256;
+        return Convert.ToHexStringLower(await SHA256.HashDataAsync(stream, token)) == item.Sha256;
     }
 
     public async Task DeleteAsync(string id, CancellationToken token)

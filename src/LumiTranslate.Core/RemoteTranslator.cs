@@ -11,8 +11,8 @@ public sealed class RemoteTranslator : ITextTranslator
         if(!Uri.TryCreate(profile.Endpoint.Trim().TrimEnd('/'),UriKind.Absolute,out var raw)||(raw.Scheme!="https"&&!(raw.Scheme=="http"&&raw.IsLoopback))||raw.UserInfo.Length>0||raw.Query.Length>0||raw.Fragment.Length>0)throw new InvalidDataException("API 地址必须是 HTTPS，或本机 HTTP；不能包含账号、查询参数或片段。");
         var basePath=raw.AbsoluteUri.TrimEnd('/');
         foreach(var suffix in new[]{"/chat/completions","/messages","/models"})if(basePath.EndsWith(suffix,StringComparison.OrdinalIgnoreCase)){basePath=basePath[..^suffix.Length];break;}
-        var suffix2=models?"/models":profile.Protocol switch{"Anthropic"=>"/messages","Gemini"=>"/models/"+Uri.EscapeDataString(profile.Model.Replace("models/","")) +":generateContent",_=>"/chat/completions"};
-        return new Uri(basePath+suffix2);
+        var path=models?"/models":profile.Protocol switch{"Anthropic"=>"/messages","Gemini"=>"/models/"+Uri.EscapeDataString(profile.Model.Replace("models/","")) +":generateContent",_=>"/chat/completions"};
+        return new Uri(basePath+path);
     }
     HttpRequestMessage Request(HttpMethod method,Uri uri)
     {
@@ -20,7 +20,7 @@ public sealed class RemoteTranslator : ITextTranslator
         if(!string.IsNullOrWhiteSpace(apiKey))
             if(provider.Protocol=="Anthropic")message.Headers.Add("x-api-key",apiKey);
             else if(provider.Protocol=="Gemini")message.Headers.Add("x-goog-api-key",apiKey);
-            else message.Headers.Authorization=new(	"Bearer",apiKey);
+            else message.Headers.Authorization=new("Bearer",apiKey);
         if(provider.Protocol=="Anthropic")message.Headers.Add("anthropic-version","2023-06-01");
         return message;
     }
