@@ -181,7 +181,7 @@ public sealed class ModelStore(string directory, HttpClient client, Distribution
 
     private void Commit(ModelDescriptor item)
     {
-        if (Installed().FirstOrDefault(m => m.Id == item.Id) is { } old && old.Sha256 != item.Sha256) File.Delete(Path.Combine(directory, old.Sha256 + ".gguf"));
+        if (GetPath(item.Id) is { } old && old != Path.Combine(directory, item.Sha256 + ".gguf")) File.Delete(old);
         JsonFiles.Save(Path.Combine(directory, "installed-" + item.Id + ".json"),
             new InstalledModel(item.Id, item.Sha256, item.Revision, item.FileName, item.SizeBytes));
     }
