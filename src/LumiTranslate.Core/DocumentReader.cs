@@ -112,7 +112,7 @@ public static class DocumentReader
     }
 
     private static string Paragraph(XElement p, XNamespace ns) => string.Concat(p.Descendants()
-        .Where(n => n.Name == ns + "t" || n.Name == ns + "br" || n.Name == ns + "tab")
+        .Where(n => n.Name == ns + "t" || n.Name == ns + "br" || n.Name == ns + "tab" && n.Parent?.Name == ns + "r")
         .Select(n => n.Name.LocalName == "br" ? "\n" : n.Name.LocalName == "tab" ? "\t" : n.Value));
 
     private static string ReadSpreadsheet(ZipArchive zip)

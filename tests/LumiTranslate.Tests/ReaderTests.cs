@@ -16,8 +16,8 @@ public class ReaderTests
         using var dir = new TempDir();
         File.WriteAllText(dir.File("a.txt"), "\r\nHello.\r\n\r\nWorld.\r\n");
         File.WriteAllText(dir.File("a.md"), "# Title\n\nText.");
-        var docx = dir.Zip("a.docx", ("word/document.xml", $"<w:document xmlns:w='{W}'><w:body><w:p><w:r><w:t>First</w:t></w:r></w:p><w:p><w:r><w:t>Se</w:t><w:tab/><w:t>cond</w:t><w:br/><w:t>line</w:t></w:r></w:p></w:body></w:document>"));
-        string Slide(string text) => $"<p:sld xmlns:p='urn:p' xmlns:a='{A}'><a:p><a:r><a:t>{text}</a:t></a:r></a:p></p:sld>";
+        var docx = dir.Zip("a.docx", ("word/document.xml", $"<w:document xmlns:w='{W}'><w:body><w:p><w:r><w:t>First</w:t></w:r></w:p><w:p><w:pPr><w:tabs><w:tab w:val='left' w:pos='720'/></w:tabs></w:pPr><w:r><w:t>Se</w:t><w:tab/><w:t>cond</w:t><w:br/><w:t>line</w:t></w:r></w:p></w:body></w:document>"));
+        string Slide(string text) => $"<p:sld xmlns:p='urn:p' xmlns:a='{A}'><a:p><a:pPr><a:tabLst><a:tab pos='914400' algn='l'/></a:tabLst></a:pPr><a:r><a:t>{text}</a:t></a:r></a:p></p:sld>";
         var pptx = dir.Zip("a.pptx", ("ppt/slides/slide10.xml", Slide("Ten")), ("ppt/slides/slide2.xml", Slide("Two")), ("ppt/slides/_rels/slide2.xml.rels", "<x/>"));
         var xlsx = dir.Zip("a.xlsx", ("xl/sharedStrings.xml", $"<sst xmlns='{S}'><si><t>Name</t></si><si><r><t>Li</t></r><r><t>ly</t></r></si></sst>"),
             ("xl/worksheets/sheet1.xml", $"<worksheet xmlns='{S}'><sheetData><row><c t='s'><v>0</v></c><c><v>42</v></c></row><row><c t='s'><v>1</v></c><c t='inlineStr'><is><t>ok</t></is></c></row></sheetData></worksheet>"));
