@@ -31,7 +31,7 @@ public sealed class ModelsView : Page, IDesktopView
     {
         var c = _shell.Controller; _message.Text = c.ModelMessage; _progress.Value = c.DownloadProgress?.Percent ?? 0; _progress.Visibility = c.IsDownloading ? Visibility.Visible : Visibility.Collapsed; _pause.IsEnabled = c.IsDownloading;
         var installed = c.Models.Installed();
-        var key = string.Join(',', c.Catalog.Select(m => m.Sha256)) + string.Join(',', installed.Select(m => m.Sha256)) + c.IsDownloading + c.IsTranslating + c.Settings.LocalModelId;
+        var key = string.Join(',', c.Catalog.Select(m => m.Sha256)) + string.Join(',', installed.Select(m => m.Sha256)) + c.IsDownloading + c.IsTranslating + c.Settings.LocalModelId + c.Settings.Engine;
         if (key == _renderKey) return;
         _renderKey = key;
         _models.Children.Clear();
