@@ -107,7 +107,7 @@ public sealed partial class MainWindow
     }
     public async Task ExportAs(TranslationResult result, bool bilingual = false)
     {
-        var picker = new FileSavePicker { SuggestedFileName = Path.GetFileNameWithoutExtension(result.FileName) + "_译文" };
+        var picker = new FileSavePicker { SuggestedFileName = Path.GetFileNameWithoutExtension(result.FileName) + (bilingual ? "_双语" : "_译文") };
         picker.FileTypeChoices.Add("Word 文档", new[] { ".docx" });
         picker.FileTypeChoices.Add("纯文本", new[] { ".txt" });
         picker.FileTypeChoices.Add("Markdown", new[] { ".md" });
